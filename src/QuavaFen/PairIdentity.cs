@@ -1,5 +1,6 @@
 /*
- * Holds a fixed table of 64 unsigned 32-bit constants and a 32-bit rotate helper.
+ * Holds a fixed table of 64 unsigned 32-bit constants and a 32-bit rotate helper, and derives a
+ * player's 64-bit pair identity from the SHA-256 digest of the platform ID.
  */
 namespace QuavaFen
 {
@@ -22,5 +23,39 @@ namespace QuavaFen
         /// 0x80000000. C# masks uint shift counts to five bits, so n = 0 returns x unchanged.
         /// </summary>
         private static uint R(uint x, int n) => (x >> n) | (x << (32 - n));
+
+        /// <summary>
+        /// Returns the first 8 bytes, big-endian, of the SHA-256 digest of the platform ID's UTF-8
+        /// bytes.
+        /// </summary>
+        internal static ulong Key(string platformId)
+        {
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(platformId ?? "");
+            // Padding: a 0x80 byte, zeros up to 56 mod 64, then the bit length as 8 big-endian bytes.
+            byte[] message = new byte[(data.Length + 72) / 64 * 64];
+            System.Array.Copy(data, message, data.Length);
+            message[data.Length] = 0x80;
+            ulong bits = (ulong)data.Length * 8;
+            for (int i = 0; i < 8; i++) message[message.Length - 1 - i] = (byte)(bits >> (8 * i));
+            uint[] h = { 0x6a09e667, 0xbb67ae85, 0x3c6ef372, 0xa54ff53a, 0x510e527f, 0x9b05688c, 0x1f83d9ab, 0x5be0cd19 };
+            uint[] w = new uint[64];
+            for (int block = 0; block < message.Length; block += 64)
+            {
+                for (int t = 0; t < 16; t++)
+                    w[t] = (uint)(message[block + 4 * t] << 24 | message[block + 4 * t + 1] << 16 | message[block + 4 * t + 2] << 8 | message[block + 4 * t + 3]);
+                for (int t = 16; t < 64; t++)
+                    w[t] = (R(w[t - 2], 17) ^ R(w[t - 2], 19) ^ (w[t - 2] >> 10)) + w[t - 7]
+                        + (R(w[t - 15], 7) ^ R(w[t - 15], 18) ^ (w[t - 15] >> 3)) + w[t - 16];
+                uint a = h[0], b = h[1], c = h[2], d = h[3], e = h[4], f = h[5], g = h[6], k = h[7];
+                for (int t = 0; t < 64; t++)
+                {
+                    uint t1 = k + (R(e, 6) ^ R(e, 11) ^ R(e, 25)) + ((e & f) ^ (~e & g)) + K[t] + w[t];
+                    uint t2 = (R(a, 2) ^ R(a, 13) ^ R(a, 22)) + ((a & b) ^ (a & c) ^ (b & c));
+                    k = g; g = f; f = e; e = d + t1; d = c; c = b; b = a; a = t1 + t2;
+                }
+                h[0] += a; h[1] += b; h[2] += c; h[3] += d; h[4] += e; h[5] += f; h[6] += g; h[7] += k;
+            }
+            return (ulong)h[0] << 32 | h[1];
+        }
     }
 }
