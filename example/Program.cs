@@ -45,7 +45,7 @@ public static class Host
             case "peer": Fusion.AddPeer(words[1], F(2), F(3), words.Length > 4 ? words[4] : null); break;
             case "account": Fusion.SetAccount(words[1]); break;
             case "look": foreach (var text in World.Look()) Log.Line("[look] " + text); return true;
-            case "quit": World.Loader.Unload(); Log.Line("[game] quit"); return false;
+            case "quit": World.Loader.Unload(); World.Loader = null; Log.Line("[game] quit"); return false;
             default: Log.Line("[host] unknown command: " + words[0]); return true;
         }
         World.Frame();
