@@ -22,7 +22,6 @@ namespace LabFusion.Network.Serialization
 {
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref byte value);
         void SerializeValue(ref ushort value);
         void SerializeValue(ref ulong value);

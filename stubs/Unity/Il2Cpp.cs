@@ -1,7 +1,5 @@
 // Plain stand-in for Il2CppInterop written for this project, so the mod builds and runs without the engine.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
@@ -18,35 +16,27 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppReferenceArray<T> : IEnumerable<T> where T : class
+    public class Il2CppReferenceArray<T> where T : class
     {
         private readonly T[] items;
 
         public Il2CppReferenceArray(T[] items) { this.items = items ?? Array.Empty<T>(); }
-        public Il2CppReferenceArray(long size) { items = new T[size]; }
 
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public int Length => items.Length;
 
         public static implicit operator Il2CppReferenceArray<T>(T[] array) => array == null ? null : new Il2CppReferenceArray<T>(array);
-
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 
-    public class Il2CppStructArray<T> : IEnumerable<T> where T : struct
+    public class Il2CppStructArray<T> where T : struct
     {
         private readonly T[] items;
 
         public Il2CppStructArray(T[] items) { this.items = items ?? Array.Empty<T>(); }
-        public Il2CppStructArray(long size) { items = new T[size]; }
 
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public int Length => items.Length;
 
         public static implicit operator Il2CppStructArray<T>(T[] array) => array == null ? null : new Il2CppStructArray<T>(array);
-
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 }

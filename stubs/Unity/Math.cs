@@ -20,9 +20,7 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -39,11 +37,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp(t, 0f, 1f);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -104,12 +97,6 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = MathF.Min(MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
-            return dot > 1f - 1e-6f ? 0f : MathF.Acos(dot) * 2f * (180f / MathF.PI);
-        }
-
         private static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             float h = degrees * (MathF.PI / 180f) * 0.5f;
@@ -118,10 +105,6 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
         }
 
-        public static Quaternion Euler(float x, float y, float z) =>
-            AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -174,34 +157,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = normalized;
-                float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                float m02 = 2f * (q.x * q.z + q.w * q.y);
-                float m10 = 2f * (q.x * q.y + q.w * q.z);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float m20 = 2f * (q.x * q.z - q.w * q.y);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                float ex = MathF.Asin(Mathf.Clamp(-m12, -1f, 1f));
-                float ey, ez;
-                if (MathF.Abs(m12) < 0.9999f)
-                {
-                    ey = MathF.Atan2(m02, m22);
-                    ez = MathF.Atan2(m10, m11);
-                }
-                else
-                {
-                    ey = MathF.Atan2(-m20, m00);
-                    ez = 0f;
-                }
-                const float deg = 180f / MathF.PI;
-                return new Vector3(Wrap(ex * deg), Wrap(ey * deg), Wrap(ez * deg));
-            }
-        }
 
         private static float Wrap(float a)
         {
@@ -254,13 +209,6 @@ namespace UnityEngine
             };
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w == 0f ? r : r / w;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
@@ -294,9 +242,6 @@ namespace UnityEngine
 
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new(0f, 1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f, 1f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
     }
 
     public static class Mathf
@@ -304,12 +249,9 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
-        public static float Abs(float f) => MathF.Abs(f);
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     }
 
     public struct Bounds

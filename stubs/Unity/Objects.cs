@@ -251,7 +251,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; set; }
-        public static float time => unscaledTime;
         public static float deltaTime { get; set; }
     }
 }

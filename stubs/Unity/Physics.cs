@@ -24,12 +24,10 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
     }
 
     public abstract class Collider : Component

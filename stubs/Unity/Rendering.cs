@@ -100,9 +100,6 @@ namespace UnityEngine
         {
             if (index >= 0 && index < positions.Length) positions[index] = position;
         }
-
-        public Vector3 GetPosition(int index) =>
-            index >= 0 && index < positions.Length ? positions[index] : Vector3.zero;
     }
 
     public class MeshRenderer : Renderer { }
@@ -114,7 +111,7 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new Il2CppStructArray<Matrix4x4>(0);
+        public Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new Il2CppStructArray<Matrix4x4>(new Matrix4x4[0]);
         public int blendShapeCount { get; set; }
     }
 
