@@ -63,6 +63,7 @@ namespace Il2CppSLZ.Marrow
             if (!rig) return;
             if (rig.activeSeat == this) rig.activeSeat = null;
             var ahead = transform.forward; ahead.y = 0f;
+            if (ahead.sqrMagnitude < .01f) { ahead = transform.up; ahead.y = 0f; } // a lying seat faces up: step off its head end
             rig.transform.position = StandIn.World.Ground(transform.position + ahead.normalized);
             StandIn.Log.Line($"[game] {StandIn.World.Who(rig)} left {StandIn.World.PathOf(transform)}");
         }
