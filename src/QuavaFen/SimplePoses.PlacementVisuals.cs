@@ -100,13 +100,13 @@ namespace QuavaFen
         }
 
         /// <summary>
-        /// Moves the partner first, rotating its stored local offset into this pose's frame, then
-        /// shows or hides this preview. Toggling only on a change avoids calling SetActive every
-        /// frame.
+        /// Moves the partner first at the same scale, its stored local offset scaled and rotated into
+        /// this pose's frame, then shows or hides this preview. Toggling only on a change avoids
+        /// calling SetActive every frame.
         /// </summary>
         public void Update(bool valid, UnityEngine.Vector3 position, UnityEngine.Quaternion rotation, UnityEngine.Quaternion heading, UnityEngine.Ray ray, UnityEngine.Vector3 hit, float scale = 1f)
         {
-            _partner?.Update(valid, position + rotation * V(_partnerLocal.Position), rotation * Q(_partnerLocal.Rotation), heading, ray, hit);
+            _partner?.Update(valid, position + rotation * (V(_partnerLocal.Position) * scale), rotation * Q(_partnerLocal.Rotation), heading, ray, hit, scale);
             if (_visible != valid) { _root.SetActive(valid); _visible = valid; }
             if (!valid) return;
             _ghost.localScale = _baseScale * scale;
