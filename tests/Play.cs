@@ -17,8 +17,7 @@ public abstract class Play : IDisposable
     protected Play()
     {
         Log.Echo = false;
-        foreach (var name in new[] { "_welcomeShown" })
-            typeof(PosesTestMod).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        typeof(PosesTestMod).GetField("_welcomeShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         foreach (var name in new[] { "_notifiedNearbyAccounts", "_presenceReceiptNotices" })
             ((HashSet<string>)typeof(PosesTestMod).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         CreatorNotice.Register(CreatorNotice.ShownKey, false);
