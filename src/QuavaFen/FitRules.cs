@@ -8,12 +8,12 @@ namespace QuavaFen
 {
     internal static class FitRules
     {
-        public const float FordHeight = 1.76f;
+        public const float ReferenceHeight = 1.76f;
         public static bool Valid(float scale) => float.IsFinite(scale) && scale > 0f;
         public static float FromHeight(float height)
         {
             // Height 1.76 gives scale 1, and 0.88 gives 0.5. Zero, negative or NaN heights throw.
-            float scale = height / FordHeight;
+            float scale = height / ReferenceHeight;
             if (!Valid(height) || !Valid(scale))
                 throw new InvalidOperationException("Avatar height is unavailable. Select the pose again once the avatar has loaded.");
             return scale;

@@ -68,8 +68,7 @@ namespace QuavaFen
             var p = received.ReadData<PairPacket>();
             // Only kinds 0 to 6 pass; anything else is dropped silently.
             if (p.Version != 1 || p.Kind > 6) return;
-            byte sender = received.Sender.Value;
-            PosesTestMod.PairOwner?.EnqueuePairMessage(p, sender);
+            PosesTestMod.PairOwner?.EnqueuePairMessage(p, received.Sender.Value);
             }, PosesTestMod.PairWarning);
         }
     }

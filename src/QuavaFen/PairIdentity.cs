@@ -19,10 +19,11 @@ namespace QuavaFen
         };
 
         /// <summary>
-        /// Rotates x right by n bits, so bits leaving the low end reappear at the top; R(1, 1) =
-        /// 0x80000000. C# masks uint shift counts to five bits, so n = 0 returns x unchanged.
+        /// Rotates x right by n bits, so bits leaving the low end reappear at the top;
+        /// RotateRight(1, 1) = 0x80000000. C# masks uint shift counts to five bits, so n = 0 returns
+        /// x unchanged.
         /// </summary>
-        private static uint R(uint x, int n) => (x >> n) | (x << (32 - n));
+        private static uint RotateRight(uint x, int n) => (x >> n) | (x << (32 - n));
 
         /// <summary>
         /// Returns the first 8 bytes, big-endian, of the SHA-256 digest of the platform ID's UTF-8
@@ -44,13 +45,13 @@ namespace QuavaFen
                 for (int t = 0; t < 16; t++)
                     w[t] = (uint)(message[block + 4 * t] << 24 | message[block + 4 * t + 1] << 16 | message[block + 4 * t + 2] << 8 | message[block + 4 * t + 3]);
                 for (int t = 16; t < 64; t++)
-                    w[t] = (R(w[t - 2], 17) ^ R(w[t - 2], 19) ^ (w[t - 2] >> 10)) + w[t - 7]
-                        + (R(w[t - 15], 7) ^ R(w[t - 15], 18) ^ (w[t - 15] >> 3)) + w[t - 16];
+                    w[t] = (RotateRight(w[t - 2], 17) ^ RotateRight(w[t - 2], 19) ^ (w[t - 2] >> 10)) + w[t - 7]
+                        + (RotateRight(w[t - 15], 7) ^ RotateRight(w[t - 15], 18) ^ (w[t - 15] >> 3)) + w[t - 16];
                 uint a = h[0], b = h[1], c = h[2], d = h[3], e = h[4], f = h[5], g = h[6], k = h[7];
                 for (int t = 0; t < 64; t++)
                 {
-                    uint t1 = k + (R(e, 6) ^ R(e, 11) ^ R(e, 25)) + ((e & f) ^ (~e & g)) + K[t] + w[t];
-                    uint t2 = (R(a, 2) ^ R(a, 13) ^ R(a, 22)) + ((a & b) ^ (a & c) ^ (b & c));
+                    uint t1 = k + (RotateRight(e, 6) ^ RotateRight(e, 11) ^ RotateRight(e, 25)) + ((e & f) ^ (~e & g)) + K[t] + w[t];
+                    uint t2 = (RotateRight(a, 2) ^ RotateRight(a, 13) ^ RotateRight(a, 22)) + ((a & b) ^ (a & c) ^ (b & c));
                     k = g; g = f; f = e; e = d + t1; d = c; c = b; b = a; a = t1 + t2;
                 }
                 h[0] += a; h[1] += b; h[2] += c; h[3] += d; h[4] += e; h[5] += f; h[6] += g; h[7] += k;

@@ -39,9 +39,9 @@ namespace QuavaFen
         { Holder[seat] = actor; Token[seat] = token; Until[seat] = now + 8; _emptySince = double.NaN; }
         public void Release(int seat, ulong actor, ulong token)
         { if (Holder[seat] == actor && Token[seat] == token) { Holder[seat] = Token[seat] = 0; Until[seat] = 0; } }
-        public bool CleanupDue(double now, bool a, bool b)
+        public bool CleanupDue(double now, bool occupiedA, bool occupiedB)
         {
-            if (a || b) { Used = true; _emptySince = double.NaN; return false; }
+            if (occupiedA || occupiedB) { Used = true; _emptySince = double.NaN; return false; }
             if (Reserved(0, now) || Reserved(1, now)) { _emptySince = double.NaN; return false; }
             if (double.IsNaN(_emptySince)) _emptySince = now;
             if (now < RetryAt || RemovalAttempts >= 3) return false;

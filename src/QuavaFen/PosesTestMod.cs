@@ -476,16 +476,16 @@ public sealed class PosesTestMod : MelonMod
     private static Vector3 ManualDownloadOrigin()
     {
         var rig = Player.RigManager;
-        var source = rig.ControllerRig != null && ((Rig)rig.ControllerRig).m_head != null
-            ? ((Rig)rig.ControllerRig).m_head.transform
+        var source = rig.ControllerRig != null && rig.ControllerRig.m_head != null
+            ? rig.ControllerRig.m_head.transform
             : rig.transform;
         var forward = source.forward;
         forward.y = 0f;
         forward = forward.sqrMagnitude < .001f ? Vector3.forward : forward.normalized;
-        return (rig.physicsRig != null && ((Rig)rig.physicsRig).m_chest != null
-            ? ((Rig)rig.physicsRig).m_chest.transform.position
-            : rig.physicsRig != null && ((Rig)rig.physicsRig).m_pelvis != null
-                ? ((Rig)rig.physicsRig).m_pelvis.transform.position
+        return (rig.physicsRig != null && rig.physicsRig.m_chest != null
+            ? rig.physicsRig.m_chest.transform.position
+            : rig.physicsRig != null && rig.physicsRig.m_pelvis != null
+                ? rig.physicsRig.m_pelvis.transform.position
                 : rig.transform.position) + forward * 2f;
     }
 
@@ -631,9 +631,9 @@ public sealed class PosesTestMod : MelonMod
             }
         }
 
-        // loaded and available cache the crate check, so it runs at most once per pass.
+        // crateChecked and available cache the crate check, so it runs at most once per pass.
         var networked = NetworkSceneManager.IsLevelNetworked && !FusionSceneManager.IsLoading();
-        var loaded = false;
+        var crateChecked = false;
         var available = false;
         for (var i = _joinDownloads.Count - 1; i >= 0; i--)
         {
@@ -656,10 +656,10 @@ public sealed class PosesTestMod : MelonMod
             if (float.IsNaN(item.ReadyAt)) item.ReadyAt = now + 15f;
             else if (now >= item.ReadyAt && Player.RigManager != null)
             {
-                if (!loaded)
+                if (!crateChecked)
                 {
                     available = IsDownloadCylinderLoaded();
-                    loaded = true;
+                    crateChecked = true;
                 }
                 if (!available) continue;
 
@@ -789,8 +789,7 @@ public sealed class PosesTestMod : MelonMod
         var count = _manualDownload ? 1 : 2;
         while (_downloadQueued < count)
         {
-            var index = _downloadQueued;
-            if (!TrySpawnDownloadCylinder(origin + new Vector3(index * (_manualDownload ? 1.5f : 3f), 0f, 0f))) return;
+            if (!TrySpawnDownloadCylinder(origin + new Vector3(_downloadQueued * (_manualDownload ? 1.5f : 3f), 0f, 0f))) return;
             _downloadQueued++;
         }
         var manualComplete = _manualDownload;
@@ -1169,9 +1168,9 @@ public sealed class PosesTestMod : MelonMod
     {
         if (_pendingSeatFits.Any(j => j.Pair == p && j.Slot == slot && j.Actor == actor && j.Token == token)) return;
         var peer = FindPeer(actor);
-        var local = actor == Me ? Player.RigManager != null && Player.RigManager.activeSeat == null : peer != null && NetworkPlayerManager.TryGetPlayer(peer.SmallID, out var rig) && rig.HasRig && rig.RigRefs.RigManager.activeSeat == null;
+        var actorUnseated = actor == Me ? Player.RigManager != null && Player.RigManager.activeSeat == null : peer != null && NetworkPlayerManager.TryGetPlayer(peer.SmallID, out var rig) && rig.HasRig && rig.RigRefs.RigManager.activeSeat == null;
         var job = new PendingSeatFit { Pair = p, Slot = slot, Actor = actor, Token = token, Scale = scale, Legacy = legacy };
-        if (local && p.Valid && !p.FitFailed && p.InitialFits == null && UnityEngine.Time.unscaledTime >= p.ReadyAt && p.Rules.Claim(slot, actor, token, UnityEngine.Time.unscaledTime, p.Seats[slot].rigManager != null, true))
+        if (actorUnseated && p.Valid && !p.FitFailed && p.InitialFits == null && UnityEngine.Time.unscaledTime >= p.ReadyAt && p.Rules.Claim(slot, actor, token, UnityEngine.Time.unscaledTime, p.Seats[slot].rigManager != null, true))
         {
             try { job.Operation = new FitOperation(new SeatFitting(p.Root, slot), scale, UnityEngine.Time.unscaledTime); }
             catch { p.Rules.Release(slot, actor, token); FitReply(job, false); return; }
@@ -1398,11 +1397,11 @@ public sealed class PosesTestMod : MelonMod
             }
         var barcode = root.GetComponent<Poolee>()?.SpawnableCrate?.Barcode?.ID;
         if (!_pairBarcodes.Contains(barcode)) return null;
-        var a = root.transform.Find("SeatA")?.GetComponent<Seat>();
-        var b = root.transform.Find("SeatB/SeatBAnchor")?.GetComponent<Seat>();
-        if (!a || !b) return null;
+        var seatA = root.transform.Find("SeatA")?.GetComponent<Seat>();
+        var seatB = root.transform.Find("SeatB/SeatBAnchor")?.GetComponent<Seat>();
+        if (!seatA || !seatB) return null;
         var extender = entity?.GetExtender<SeatExtender>();
-        if (entity != null && (extender == null || extender.GetIndex(a) == null || extender.GetIndex(b) == null))
+        if (entity != null && (extender == null || extender.GetIndex(seatA) == null || extender.GetIndex(seatB) == null))
             return null;
         var pair = new PairInstance
         {
@@ -1410,7 +1409,7 @@ public sealed class PosesTestMod : MelonMod
             Nonce = creator == Me || entity == null ? NewPairToken() : 0,
             Rules = new PairRules(UnityEngine.Time.unscaledTime), ReadyAt = UnityEngine.Time.unscaledTime + 1.3f,
         };
-        pair.Seats[0] = a; pair.Seats[1] = b; pair.Indices[0] = (byte)(extender?.GetIndex(a) ?? 0); pair.Indices[1] = (byte)(extender?.GetIndex(b) ?? 1);
+        pair.Seats[0] = seatA; pair.Seats[1] = seatB; pair.Indices[0] = (byte)(extender?.GetIndex(seatA) ?? 0); pair.Indices[1] = (byte)(extender?.GetIndex(seatB) ?? 1);
         foreach (var seat in pair.Seats) _pairedSeats.Add(seat.GetInstanceID());
         _pairs.Add(pair);
         InitializePairFitting(pair);
@@ -1453,10 +1452,9 @@ public sealed class PosesTestMod : MelonMod
         var placedRotation = _rotation;
         var placedAdjust = _placementAdjust;
         var placedScale = _placementScale;
-        var barcode = _entry.Barcode;
         try
         {
-            SpawnedSeat.Spawn(barcode, _position, _rotation, root =>
+            SpawnedSeat.Spawn(_entry.Barcode, _position, _rotation, root =>
             {
                 var pool = root ? root.GetComponent<Poolee>() : null;
                 var capturedEntity = pool ? PooleeExtender.Cache.Get(pool) : null;
@@ -1581,11 +1579,11 @@ public sealed class PosesTestMod : MelonMod
             // Prefabs that support fitting route even plain requests through ScheduleSeatFit at
             // scale 1, so the seat is fitted before the grant.
             if (SeatFitting.Supported(p.Root, slot)) { ScheduleSeatFit(p, slot, identity, m.Token, 1f, true); return; }
-            var localRider = Player.RigManager != null && Player.RigManager.activeSeat == null;
+            var localUnseated = Player.RigManager != null && Player.RigManager.activeSeat == null;
             // Without fitting, a grant needs a requester not already seated, ReadyAt passed and a
             // successful claim. A grant is followed by a broadcast Hold, so other clients mark the
             // slot reserved.
-            var granted = (identity == Me ? localRider : NetworkPlayerManager.TryGetPlayer(sender, out var rig) && rig.HasRig && rig.RigRefs.RigManager.activeSeat == null) && now >= p.ReadyAt && p.Rules.Claim(slot, identity, m.Token, now, p.Seats[slot].rigManager != null, true);
+            var granted = (identity == Me ? localUnseated : NetworkPlayerManager.TryGetPlayer(sender, out var rig) && rig.HasRig && rig.RigRefs.RigManager.activeSeat == null) && now >= p.ReadyAt && p.Rules.Claim(slot, identity, m.Token, now, p.Seats[slot].rigManager != null, true);
             SendPair(Packet(p, granted ? PairMessageKind.Grant : PairMessageKind.Deny, m.Seat, m.Token, identity), identity);
             if (granted)
             {
@@ -1872,25 +1870,25 @@ public sealed class PosesTestMod : MelonMod
                 }
             }
         }
-        var anyNearby = false;
+        var anyActive = false;
         foreach (var p in _pairs)
         {
             if (!p.Valid) continue;
             // Indicators are drawn only for pairs with a seat within 3 m, and availability is
             // checked only for seats that are near.
-            var nearByAvailability = new[] { NearSeat(p, 0), NearSeat(p, 1) };
-            var near = nearByAvailability[0] || nearByAvailability[1];
+            var nearSeats = new[] { NearSeat(p, 0), NearSeat(p, 1) };
+            var near = nearSeats[0] || nearSeats[1];
             if (!near)
             {
                 p.Visual?.Hide();
                 continue;
             }
-            var availA = nearByAvailability[0] && Available(p, 0);
-            var availB = nearByAvailability[1] && Available(p, 1);
+            var availA = nearSeats[0] && Available(p, 0);
+            var availB = nearSeats[1] && Available(p, 1);
             var active = near && canChoose && (availA || availB);
             if (active)
             {
-                anyNearby = true;
+                anyActive = true;
                 if (p.Visual == null && !p.VisualFailed)
                     try { p.Visual = new PairIndicators(); }
                     catch (Exception ex)
@@ -1902,7 +1900,7 @@ public sealed class PosesTestMod : MelonMod
             p.Visual?.Draw(active, p.Seats[0].transform.position, p.Seats[1].transform.position,
                 availA, availB, target == p ? targetSlot : -1, Player.Head);
         }
-        if (anyNearby && _pairLaser == null && !_laserFailed)
+        if (anyActive && _pairLaser == null && !_laserFailed)
         {
             try { _pairLaser = new PairLaser(); }
             catch (Exception ex)
@@ -1912,9 +1910,9 @@ public sealed class PosesTestMod : MelonMod
             }
         }
         // With nothing targeted, the laser is cut short at the wall.
-        if (anyNearby && canChoose && target == null && CheckWall())
+        if (anyActive && canChoose && target == null && CheckWall())
             max = Mathf.Min(max, wallDistance);
-        _pairLaser?.Draw(anyNearby && canChoose, ray, max);
+        _pairLaser?.Draw(anyActive && canChoose, ray, max);
         var fire = canChoose && Player.RightHand.GetIndexButton();
         // A join request is fired through PoseMath.ConfirmPressed, which reads and updates
         // _joinArmed.
@@ -1952,7 +1950,7 @@ public sealed class PosesTestMod : MelonMod
             Hooking.OnLevelLoading += LevelLoading;
             MultiplayerHooking.OnDisconnected += Disconnected;
             InitializeDownloads();
-            CreatorNotice.Register("DranoNor.CreatorNotice.SimplePoses.v1", true);
+            CreatorNotice.Register(CreatorNotice.SimplePosesKey, true);
             // The welcome notice appears once per session, the first time this menu or a page
             // under it opens.
             if (!_welcomeShown) Menu.OnPageOpened += FirstMenuOpened;
@@ -2073,13 +2071,13 @@ public sealed class PosesTestMod : MelonMod
             Notify(_bodyYaw ? "Orientation: body yaw" : "Orientation: left-hand yaw", .65f);
         }
         _validSurface = Surface(ray, out var point);
-        var head = _bodyYaw ? Player.PhysicsRig?.m_pelvis : Player.LeftHand.transform;
-        var flat = head ? head.forward : Player.LeftHand.transform.forward;
+        var headingSource = _bodyYaw ? Player.PhysicsRig?.m_pelvis : Player.LeftHand.transform;
+        var flat = headingSource ? headingSource.forward : Player.LeftHand.transform.forward;
         flat.y = 0f;
         // The previous heading is kept when the source points almost straight up or down.
         if (flat.sqrMagnitude > .001f) _heading = Quaternion.LookRotation(flat.normalized, Vector3.up);
         if (_validSurface) _position = new Vector3(point.x, point.y + _entry.Height, point.z);
-        _rotation = _heading * PlacementVisuals.Q(_entry.Tilt);
+        _rotation = _heading * PlacementVisuals.ToQuaternion(_entry.Tilt);
         _visual.Update(_validSurface, _position, _rotation, _heading, ray, point, _placementScale);
         var fire = !blocked && Player.RightHand.GetIndexButton();
         if (PoseMath.ConfirmPressed(blocked, fire, ref _triggerArmed))
@@ -2407,7 +2405,7 @@ public sealed class PosesTestMod : MelonMod
                 var current = PresenceRules.Compatible(metadata.GetMetadata(PresenceKey));
                 // Peers carrying only the second presence key still count for the developer and
                 // receipt checks, but they get no nearby notice.
-                if (!current && !PresenceRules.Compatible(metadata.GetMetadata("Reacty.Presence"))) return;
+                if (!current && !PresenceRules.Compatible(metadata.GetMetadata(CreatorNotice.ReactyPresence))) return;
                 if (current && !_nearbyNotices.ContainsKey(id)) _nearbyNotices.Add(id, new NearbyNotice());
                 if (id.Metadata.Loading.GetValue() || !NetworkPlayerManager.TryGetPlayer(id.SmallID, out var peer) || !peer.HasRig) return;
                 ObservePresenceReceipt(id);
@@ -2425,21 +2423,21 @@ public sealed class PosesTestMod : MelonMod
             PreparePresenceReceipt(developer, now);
         }
 
-        foreach (var pair in _nearbyNotices)
+        foreach (var notice in _nearbyNotices)
         {
             PairSafety.Run("presence proximity", () =>
             {
-                var id = pair.Key;
+                var id = notice.Key;
                 var platform = id.PlatformID;
                 if (string.IsNullOrEmpty(platform) || _notifiedNearbyAccounts.Contains(platform)) return;
                 if (!id.IsValid || !id.Metadata.IsValid || id.Metadata.Loading.GetValue()
                     || !NetworkPlayerManager.TryGetPlayer(id.SmallID, out var peer) || !peer.HasRig) return;
-                var avatar = peer.RigRefs.RigManager.physicsRig.m_pelvis;
-                if (!avatar) return;
-                var distance = Vector3.Distance(Player.Head.position, avatar.position);
+                var pelvis = peer.RigRefs.RigManager.physicsRig.m_pelvis;
+                if (!pelvis) return;
+                var distance = Vector3.Distance(Player.Head.position, pelvis.position);
                 // NearbyNotice.Due decides from time and distance; the global popup spacing must
                 // also have passed.
-                if (!pair.Value.Due(now, distance) || now < _presencePopupAt) return;
+                if (!notice.Value.Due(now, distance) || now < _presencePopupAt) return;
 
                 var name = id.Metadata.Nickname.GetValueOrEmpty();
                 if (string.IsNullOrWhiteSpace(name)) name = id.Metadata.Username.GetValueOrEmpty();
@@ -2447,7 +2445,7 @@ public sealed class PosesTestMod : MelonMod
                 name = name.Replace('<', '(').Replace('>', ')');
                 if (name.Length > 64) name = name[..64];
                 _notifiedNearbyAccounts.Add(platform);
-                pair.Value.Shown(now);
+                notice.Value.Shown(now);
                 _presencePopupAt = now + 10f;
                 Notify("Player " + name + " right next to you has SimplePoses installed!", 10f);
             }, PairWarning);
@@ -2473,7 +2471,7 @@ public sealed class PosesTestMod : MelonMod
     /// </summary>
     private void RemovePresence()
     {
-        CreatorNotice.Register("DranoNor.CreatorNotice.SimplePoses.v1", false);
+        CreatorNotice.Register(CreatorNotice.SimplePosesKey, false);
         PairSafety.Run("presence unload", () =>
         {
             if (LocalPlayer.Metadata.IsValid)

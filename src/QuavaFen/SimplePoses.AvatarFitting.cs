@@ -98,7 +98,7 @@ namespace QuavaFen
             if (!LabFusion.SDK.Extenders.RPCVariableExtender.Cache.TryGet(_scale, out var scaleEntity)
                 || !LabFusion.SDK.Extenders.RPCVariableExtender.Cache.TryGet(_position, out var positionEntity)
                 || !LabFusion.Marrow.Extenders.PooleeExtender.Cache.TryGet(_pool, out var entity)
-                || (object)scaleEntity != positionEntity || scaleEntity != entity || !entity.IsRegistered)
+                || scaleEntity != positionEntity || scaleEntity != entity || !entity.IsRegistered)
                 return false;
             if (!entity.IsOwner) throw new System.InvalidOperationException("Seat ownership changed, so it could not be fitted. Place a new pose.");
             // The entity is kept so Resend can check that it still refers to the same owned

@@ -54,7 +54,7 @@ namespace QuavaFen
             _ghost = Child(_root.transform, "Hologram").transform;
             // The seat's last world scale becomes the baseline that Update multiplies by its scale
             // argument.
-            _baseScale = V(entry.Pose.LastWorldSeat.Scale);
+            _baseScale = ToVector3(entry.Pose.LastWorldSeat.Scale);
             _ghost.localScale = _baseScale;
             _floorHeight = entry.Height;
             var boxes = PreviewBoxes();
@@ -62,9 +62,9 @@ namespace QuavaFen
             foreach (var info in boxes)
             {
                 var box = Path(_ghost, info.Path);
-                box.localPosition = V(info.Position);
-                box.localRotation = Q(info.Rotation);
-                box.localScale = V(info.Scale);
+                box.localPosition = ToVector3(info.Position);
+                box.localRotation = ToQuaternion(info.Rotation);
+                box.localScale = ToVector3(info.Scale);
                 var lines = Line(box, boxMaterial, 0.008f);
                 lines.useWorldSpace = false;
                 // The bits of each index pick a corner of the unit cube: bit 0 sets x, bit 1 sets
@@ -106,7 +106,7 @@ namespace QuavaFen
         /// </summary>
         public void Update(bool valid, UnityEngine.Vector3 position, UnityEngine.Quaternion rotation, UnityEngine.Quaternion heading, UnityEngine.Ray ray, UnityEngine.Vector3 hit, float scale = 1f)
         {
-            _partner?.Update(valid, position + rotation * (V(_partnerLocal.Position) * scale), rotation * Q(_partnerLocal.Rotation), heading, ray, hit, scale);
+            _partner?.Update(valid, position + rotation * (ToVector3(_partnerLocal.Position) * scale), rotation * ToQuaternion(_partnerLocal.Rotation), heading, ray, hit, scale);
             if (_visible != valid) { _root.SetActive(valid); _visible = valid; }
             if (!valid) return;
             _ghost.localScale = _baseScale * scale;
@@ -165,11 +165,11 @@ namespace QuavaFen
         /// <summary>
         /// These expect arrays of at least three or four elements, and shorter arrays throw.
         /// </summary>
-        internal static UnityEngine.Vector3 V(float[] a) { return new(a[0], a[1], a[2]); }
-        internal static UnityEngine.Quaternion Q(float[] a) { return new(a[0], a[1], a[2], a[3]); }
+        internal static UnityEngine.Vector3 ToVector3(float[] a) { return new(a[0], a[1], a[2]); }
+        internal static UnityEngine.Quaternion ToQuaternion(float[] a) { return new(a[0], a[1], a[2], a[3]); }
         private static void Local(UnityEngine.Transform t, NordaVan.TransformData a)
         {
-            t.localPosition = V(a.Position); t.localRotation = Q(a.Rotation); t.localScale = V(a.Scale);
+            t.localPosition = ToVector3(a.Position); t.localRotation = ToQuaternion(a.Rotation); t.localScale = ToVector3(a.Scale);
         }
         /// <summary>
         /// Works on a partly built preview because every step checks for null or destroyed objects.
