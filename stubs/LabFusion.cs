@@ -401,8 +401,3 @@ namespace LabFusion.Utilities
         public static Action<PlayerID> OnPlayerJoined;
     }
 }
-
-namespace LabFusion.Extensions { internal static class Placeholder { } }
-namespace LabFusion.RPC { internal static class Placeholder { } }
-namespace LabFusion.SDK { internal static class Placeholder { } }
-namespace LabFusion.SDK.Metadata { internal static class Placeholder { } }

@@ -143,6 +143,3 @@ namespace Il2CppSLZ.VRMK
         public float height;
     }
 }
-
-namespace Il2CppSLZ.Interaction { internal static class Placeholder { } }
-namespace Il2CppSLZ.Bonelab { internal static class Placeholder { } }

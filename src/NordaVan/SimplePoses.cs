@@ -7,23 +7,10 @@
  * altitude, ray-to-segment distance, snapping, angle unwrapping, button edges and editor stage
  * steps.
  */
-using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Reflection;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Interaction;
-using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.VRMK;
-using MelonLoader;
-using BoneLib;
-using BoneLib.BoneMenu;
 using UnityEngine;
-using UnityEngine.UI;
 namespace NordaVan;
 /// <summary>Shared avatar head knowledge.</summary>
 internal static class CloneHeadPose

@@ -6,12 +6,10 @@
  * when that owner is null. Every callback runs inside PairSafety.Run with PairWarning as the
  * reporter.
  */
-using System;
 using HarmonyLib;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
 using LabFusion.SDK.Modules;
-using UnityEngine;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
 

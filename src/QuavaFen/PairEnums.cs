@@ -2,19 +2,6 @@
  * Declares the byte-sized pair and fit message kinds and the occupancy transitions. Explicit
  * values keep each kind's byte fixed.
  */
-using System.Text.Json;
-using Il2CppCysharp.Threading.Tasks;
-using Il2CppSLZ.Bonelab;
-using Il2CppSLZ.Marrow.Pool;
-using UnityEngine;
-using LabFusion.Entities;
-using LabFusion.Extensions;
-using LabFusion.Marrow.Extenders;
-using LabFusion.Network;
-using LabFusion.Player;
-using LabFusion.RPC;
-using BoneLib;
-using LabFusion.SDK;
 
 namespace QuavaFen;
 

@@ -7,22 +7,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Reflection;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Interaction;
-using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.VRMK;
-using MelonLoader;
-using BoneLib;
-using BoneLib.BoneMenu;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace QuavaFen;
 /// <summary>
