@@ -28,17 +28,17 @@ internal static class CloneHeadPose
         {
             if(!skin.sharedMesh)continue;Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform> bones=skin.bones;
             Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Matrix4x4> bindposes=skin.sharedMesh.bindposes;
-            Transform[] array=new Transform[bones.Length];for(int i=0;i<array.Length;i++)array[i]=bones[i];
+            Transform[] skinBones=new Transform[bones.Length];for(int i=0;i<skinBones.Length;i++)skinBones[i]=bones[i];
             // Only skins whose bone list contains the head can supply its bind pose; the others
             // are skipped.
-            int boneIndex=System.Array.FindIndex(array,bone=>bone&&bone.GetInstanceID()==head.GetInstanceID());
+            int boneIndex=System.Array.FindIndex(skinBones,bone=>bone&&bone.GetInstanceID()==head.GetInstanceID());
             if(boneIndex<0||boneIndex>=bindposes.Length)continue;
             // headToAvatar accumulates the current local TRS of each parent walked so far that is
             // not skinned, from the head's parent upward.
             Transform parent=head.parent;Matrix4x4 headToAvatar=Matrix4x4.identity;
             while(parent)
             {
-                int ancestorIndex=System.Array.FindIndex(array,bone=>bone&&bone.GetInstanceID()==parent.GetInstanceID());
+                int ancestorIndex=System.Array.FindIndex(skinBones,bone=>bone&&bone.GetInstanceID()==parent.GetInstanceID());
                 // A bind pose is the inverse of a bone's bind matrix, so
                 // bindposes[ancestor]*bindposes[head].inverse gives the head relative to the
                 // nearest skinned ancestor. Removing the accumulated unskinned parents with

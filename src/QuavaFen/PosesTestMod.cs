@@ -31,7 +31,7 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 
-[assembly: MelonInfo(typeof(QuavaFen.PosesTestMod), "SimplePoses", "1.5.2", "DranoNor")]
+[assembly: MelonInfo(typeof(QuavaFen.PosesTestMod), "SimplePoses", QuavaFen.PosesTestMod.ModVersion, "DranoNor")]
 [assembly: MelonGame("Stress Level Zero", "BONELAB")]
 
 namespace QuavaFen;
