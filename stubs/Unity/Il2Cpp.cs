@@ -9,11 +9,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
     }
 }
 
-namespace Il2CppInterop.Runtime
-{
-    internal static class Il2CppNamespaceMarker { }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public class Il2CppReferenceArray<T> where T : class

@@ -8,11 +8,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }
 
-namespace UnityEngine.UI
-{
-    internal static class UiNamespaceMarker { }
-}
-
 namespace UnityEngine
 {
     public class Shader : Object
